@@ -234,9 +234,7 @@ public class MainForm : KyForm
         };
         Render();
         BuildCommands();
-        // With the default threshold 20, the sample rows 1842 and 640 are over it and 14 and 3 are
-        // not, matching the "2 IP" text; other thresholds make the text disagree.
-        Status = "Nümunə: 2 IP həddi aşıb · netsh bloklama əmrləri önizləmə kimi göstərilir (tətbiq olunmur).";
+        Status = $"Nümunə: {_items.Count(o => o.Failed >= (int)_threshold.Value)} IP həddi aşıb · netsh bloklama əmrləri önizləmə kimi göstərilir (tətbiq olunmur).";
     }
 
     /// <summary>

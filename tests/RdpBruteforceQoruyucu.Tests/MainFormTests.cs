@@ -148,12 +148,13 @@ public class MainFormTests : IDisposable
     [Fact]
     public void SampleShowsFourRowsAndTheirCommands()
     {
+        Threshold.Value = 700;
         Click("Nümunə");
         Assert.Equal(new[] { "203.0.113.10", "203.0.113.20", "203.0.113.30", "192.168.1.50" },
             Enumerable.Range(0, 4).Select(i => Row(i)[0]));
-        Assert.Equal("4 IP · 2 həddi aşıb (≥ 20)", Summary);
-        Assert.Contains("remoteip=203.0.113.10,203.0.113.20", Commands.Text);
-        Assert.StartsWith("Nümunə: 2 IP həddi aşıb", _form.Status);
+        Assert.Equal("4 IP · 1 həddi aşıb (≥ 700)", Summary);
+        Assert.Contains("remoteip=203.0.113.10" + Environment.NewLine, Commands.Text);
+        Assert.StartsWith("Nümunə: 1 IP həddi aşıb", _form.Status);
     }
 
     [Fact]
