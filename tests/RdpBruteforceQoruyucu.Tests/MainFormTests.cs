@@ -15,7 +15,6 @@ namespace ObleRio.RdpBruteforceQoruyucu.Tests;
 /// </summary>
 public class MainFormTests : IDisposable
 {
-    const string Sample = "Nümunə: ";
     readonly MainForm _form;
     readonly string _logs = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 
@@ -118,7 +117,7 @@ public class MainFormTests : IDisposable
         WithModal(Scan, box => { caption = box.Text; box.Close(); });
         Assert.Equal("ObleRio", caption);
         Assert.Equal("203.0.113.10", Row(0)[0]);
-        Assert.StartsWith(Sample, _form.Status);
+        Assert.StartsWith("Nümunə: 2 IP həddi aşıb", _form.Status);
 
         Directory.CreateDirectory(Path.Combine(_logs, "Security"));
         Scan();
