@@ -215,8 +215,10 @@ public class KyAbout : Form
         {
             // The yellow part starts at 62% and is drawn with the full width, running past the
             // edge where it is clipped.
-            e.Graphics.FillRectangle(new SolidBrush(Ky.Red), 0, 0, sep.Width * 62 / 100, 3);
-            e.Graphics.FillRectangle(new SolidBrush(Ky.Yellow), sep.Width * 62 / 100, 0, sep.Width, 3);
+            using var rb = new SolidBrush(Ky.Red);
+            e.Graphics.FillRectangle(rb, 0, 0, sep.Width * 62 / 100, 3);
+            using var ybr = new SolidBrush(Ky.Yellow);
+            e.Graphics.FillRectangle(ybr, sep.Width * 62 / 100, 0, sep.Width, 3);
         };
         col.Controls.Add(sep);
 
