@@ -65,10 +65,10 @@ public class KyForm : Form
             // Red covers 62% of the width in integer pixels, e.g. 1000 px gives 620 red and 380
             // yellow.
             int wRed = stripe.Width * 62 / 100;
-            using var rb = new SolidBrush(Ky.Red);
-            e.Graphics.FillRectangle(rb, 0, 0, wRed, 4);
-            using var ybr = new SolidBrush(Ky.Yellow);
-            e.Graphics.FillRectangle(ybr, wRed, 0, stripe.Width - wRed, 4);
+            using var redBrush = new SolidBrush(Ky.Red);
+            e.Graphics.FillRectangle(redBrush, 0, 0, wRed, 4);
+            using var yellowBrush = new SolidBrush(Ky.Yellow);
+            e.Graphics.FillRectangle(yellowBrush, wRed, 0, stripe.Width - wRed, 4);
         };
         // The split depends on the width, so a resize has to repaint the whole stripe.
         stripe.Resize += (_, _) => stripe.Invalidate();
@@ -215,10 +215,10 @@ public class KyAbout : Form
         {
             // The yellow part starts at 62% and is drawn with the full width, running past the
             // edge where it is clipped.
-            using var rb = new SolidBrush(Ky.Red);
-            e.Graphics.FillRectangle(rb, 0, 0, sep.Width * 62 / 100, 3);
-            using var ybr = new SolidBrush(Ky.Yellow);
-            e.Graphics.FillRectangle(ybr, sep.Width * 62 / 100, 0, sep.Width, 3);
+            using var redBrush = new SolidBrush(Ky.Red);
+            e.Graphics.FillRectangle(redBrush, 0, 0, sep.Width * 62 / 100, 3);
+            using var yellowBrush = new SolidBrush(Ky.Yellow);
+            e.Graphics.FillRectangle(yellowBrush, sep.Width * 62 / 100, 0, sep.Width, 3);
         };
         col.Controls.Add(sep);
 
