@@ -144,12 +144,11 @@ public class MainForm : KyForm
 
         using var log = new EventLog("Security");
         var col = log.Entries;
-        int total = col.Count;
         int scanned = 0;
         // Caps work at 60000 entries inspected, counting skipped non-4625 ones too, so a busy log
         // may stop before reaching the start of the window.
         const int max = 60000;
-        for (int i = total - 1; i >= 0 && scanned < max; i--)
+        for (int i = col.Count - 1; i >= 0 && scanned < max; i--)
         {
             EventLogEntry e;
             // An entry that throws on access is skipped without being counted toward the cap.
